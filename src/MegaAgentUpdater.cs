@@ -43,9 +43,10 @@ internal static class MegaAgentUpdater {
                     // The parent is waited on only if its start time matches, so a reused process
                     // id belonging to an unrelated process is never waited on; after 60 seconds
                     // the repair is aborted with an IOException.
+                    // A parent that exits between its lookup and the start-time read is not waited on.
                     if (previous.StartTime.ToUniversalTime().Ticks == startTicks && !previous.WaitForExit(60000)) throw new IOException("The previous updater did not exit before repair.");
                 }
-            } catch (ArgumentException) {}
+            } catch (ArgumentException) {} catch (InvalidOperationException) {}
         }
         // Only a copy running from the studio root or its launcher folder relaunches itself; the
         // temporary copy returns false here and goes on to show the window.
