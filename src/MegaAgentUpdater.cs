@@ -67,7 +67,7 @@ internal static class MegaAgentUpdater {
             helperArguments.Add(current.Id.ToString(CultureInfo.InvariantCulture) + ":" + current.StartTime.ToUniversalTime().Ticks.ToString(CultureInfo.InvariantCulture));
         }
         string native = string.Join(" ", helperArguments.ConvertAll(UpdaterForm.QuoteNativeArgument).ToArray());
-        using (Process started = Process.Start(new System.Diagnostics.ProcessStartInfo(helperPath, native) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = helperDirectory })) if (started == null) throw new IOException("Windows did not create the updater bootstrap.");
+        using (Process started = Process.Start(new ProcessStartInfo(helperPath, native) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = helperDirectory })) if (started == null) throw new IOException("Windows did not create the updater bootstrap.");
         return true;
     }
 }
